@@ -1,0 +1,11 @@
+namespace BelriNo.Services.Credentials
+{
+    // Kinds of credential reference a provider can resolve.
+    public enum CredentialScheme
+    {
+        Gsm,
+        Cfkv,
+        Wcm,
+        VaultRepo
+    }
+}
