@@ -241,7 +241,7 @@ internal sealed class MonitorUpdater : IDisposable
             using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(15) };
             using var resp = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
             resp.EnsureSuccessStatusCode();
-            await using var fs = File.Create(file);
+            using var fs = File.Create(file);
             await resp.Content.CopyToAsync(fs).ConfigureAwait(false);
             return file;
         }
@@ -257,7 +257,7 @@ internal sealed class MonitorUpdater : IDisposable
         using var sha = SHA256.Create();
         using var stream = File.OpenRead(path);
         var hash = sha.ComputeHash(stream);
-        var hex = Convert.ToHexString(hash);
+        var hex = BitConverter.ToString(hash).Replace("-", "");
         return string.Equals(hex, expectedHex, StringComparison.OrdinalIgnoreCase);
     }
 
