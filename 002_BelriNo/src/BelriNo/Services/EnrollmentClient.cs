@@ -59,7 +59,7 @@ public sealed class EnrollmentClient(
         var identity = new Identity(
             DeviceId: body.DeviceId,
             BearerToken: body.AgentBearerToken,
-            BearerExpiresUtc: body.BearerExpires,
+            BearerExpires: body.BearerExpires,
             ServerUrl: serverUrl);
         store.Save(identity);
         log.LogInformation("Enrolled. DeviceId={DeviceId}", identity.DeviceId);

@@ -32,12 +32,12 @@ public sealed class HardwareCollector
             Disks: discs.Length == 0 ? null : discs,
             OsCaption: osCaption,
             OsVersion: osVer,
-            OsBuild:   osBuild,
+            OsBuildNumber: osBuild,
             BiosVendor: biosMfr,
             BiosVersion: biosVer,
             SystemManufacturer: sysMfr,
             SystemModel: sysModel,
-            SystemSerial: sysSerial);
+            SerialNumber: sysSerial);
     }
 
     private static CpuSpec? CollectCpu()
@@ -54,7 +54,7 @@ public sealed class HardwareCollector
                 var thrds  = (uint)(mo["NumberOfLogicalProcessors"]  ?? 0u);
                 int? mhz   = mo["MaxClockSpeed"] is uint mc ? (int)mc : null;
                 return new CpuSpec(Vendor: mfr, Model: name, Cores: (int)cores,
-                    Threads: (int)thrds, MaxMhz: mhz);
+                    LogicalProcessors: (int)thrds, ClockMhz: mhz);
             }
         }
         catch { /* best-effort */ }
@@ -86,7 +86,7 @@ public sealed class HardwareCollector
             catch { }
 
             if (total > 0)
-                return new RamSpec(TotalBytes: total, Slots: slots, MaxSlots: maxSlots);
+                return new RamSpec(TotalBytes: total, SlotsUsed: slots, SlotsTotal: maxSlots);
         }
         catch { /* best-effort */ }
         return null;
@@ -185,7 +185,7 @@ public sealed class HardwareCollector
                         FileSystem: string.IsNullOrWhiteSpace(d.DriveFormat) ? null : d.DriveFormat,
                         TotalBytes: d.TotalSize,
                         FreeBytes:  d.AvailableFreeSpace,
-                        Type: type,
+                        Kind: type,
                         IsSystem: isSys));
                 }
                 catch { }

@@ -8,7 +8,7 @@ public sealed record GpuStat(
     int VramTotalMb,
     int VramUsedMb,
     int UtilPct,
-    string Driver);
+    string? Driver = null);
 
 /// <summary>Per-NPU row of a sentinel snapshot.</summary>
 public sealed record NpuStat(

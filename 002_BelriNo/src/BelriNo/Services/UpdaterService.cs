@@ -70,7 +70,7 @@ public sealed class UpdaterService : BackgroundService
 
             var id = _store.Load();
             if (id is null) return;
-            var baseUrl = ResolveUpdateBaseUrl(id.ServerUrl);
+            var baseUrl = ResolveUpdateBaseUrl(_cfg, id.ServerUrl);
 
             var manifest = await FetchManifest(baseUrl, ct);
             if (manifest is null) return;
@@ -103,7 +103,7 @@ public sealed class UpdaterService : BackgroundService
                 _log.LogInformation("Patch path unavailable/failed — falling back to full installer download");
             }
 
-            var tempPath = await Download(ch.Url, ct);
+            var tempPath = await Download(ch.Url, _log, ct);
             if (tempPath is null) return;
 
             if (!VerifyHash(tempPath, ch.Sha256))
@@ -132,9 +132,9 @@ public sealed class UpdaterService : BackgroundService
     /// <summary>Resolves the base URL update manifests are served from.
     /// Updater:BaseUrl config wins outright; otherwise the server URL from enrollment is used,
     /// and when that is empty too the built-in default host.</summary>
-    private string ResolveUpdateBaseUrl(string enrollmentServerUrl)
+    internal static string ResolveUpdateBaseUrl(IConfiguration cfg, string enrollmentServerUrl)
     {
-        var configured = _cfg["Updater:BaseUrl"];
+        var configured = cfg["Updater:BaseUrl"];
         if (!string.IsNullOrWhiteSpace(configured)) return configured;
         if (!string.IsNullOrWhiteSpace(enrollmentServerUrl)) return enrollmentServerUrl;
         return DefaultUpdateBaseUrl;
@@ -195,7 +195,7 @@ public sealed class UpdaterService : BackgroundService
         }
     }
 
-    private async Task<string?> Download(string url, CancellationToken ct)
+    internal static async Task<string?> Download(string url, ILogger log, CancellationToken ct)
     {
         try
         {
@@ -214,12 +214,12 @@ public sealed class UpdaterService : BackgroundService
         }
         catch (Exception ex)
         {
-            _log.LogWarning(ex, "Update download failed: {Url}", url);
+            log.LogWarning(ex, "Update download failed: {Url}", url);
             return null;
         }
     }
 
-    private static bool VerifyHash(string path, string expectedHex)
+    internal static bool VerifyHash(string path, string expectedHex)
     {
         using var sha = SHA256.Create();
         using var fs = File.OpenRead(path);
@@ -227,7 +227,7 @@ public sealed class UpdaterService : BackgroundService
         return string.Equals(Convert.ToHexString(actual), expectedHex, StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool VerifySigner(string path, string expectedThumbprint)
+    internal static bool VerifySigner(string path, string expectedThumbprint)
     {
         if (!OperatingSystem.IsWindows()) return false;
         try
@@ -320,22 +320,22 @@ public sealed class UpdaterService : BackgroundService
         }
     }
 
-    private static bool IsNewer(string remote, string current)
+    internal static bool IsNewer(string remote, string current)
     {
         if (Version.TryParse(remote, out var r) && Version.TryParse(current, out var c)) return r > c;
         return string.Compare(remote, current, StringComparison.OrdinalIgnoreCase) != 0;
     }
 
-    private static void TryDelete(string path)
+    internal static void TryDelete(string path)
     {
         try { File.Delete(path); } catch { }
     }
 
-    private sealed record ManifestDto(string DefaultChannel, Dictionary<string, ChannelDto> Channels);
-    private sealed record ChannelDto(string Version, string Url, string Sha256, string? SignedByThumbprint, DateTimeOffset PublishedAt,
+    internal sealed record ManifestDto(string DefaultChannel, Dictionary<string, ChannelDto> Channels);
+    internal sealed record ChannelDto(string Version, string Url, string Sha256, string? SignedByThumbprint, DateTimeOffset PublishedAt,
         PatchDto? Patch);
     // Patch.Sha256 verifies the downloaded patch file itself.
-    private sealed record PatchDto(string FromVersion, string Url, string Sha256, long SizeBytes);
+    internal sealed record PatchDto(string FromVersion, string Url, string Sha256, long SizeBytes);
 
     private static string Quote(string s) => "'" + (s ?? "").Replace("'", "'\\''") + "'";
 }

@@ -7,11 +7,14 @@ var builder = Host.CreateApplicationBuilder(args);
 // Register as a Windows Service.
 builder.Services.AddWindowsService(o => o.ServiceName = "BelriNo");
 
-// Log to the Windows Event Log.
-builder.Logging.AddEventLog(new EventLogSettings
+// Log to the Windows Event Log (Windows only: it throws on other platforms).
+if (OperatingSystem.IsWindows())
 {
-    SourceName = "BelriNo",
-});
+    builder.Logging.AddEventLog(new EventLogSettings
+    {
+        SourceName = "BelriNo",
+    });
+}
 
 builder.Services.AddCredentialResolver(builder.Configuration);
 

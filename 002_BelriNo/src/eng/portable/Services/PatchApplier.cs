@@ -52,7 +52,7 @@ public static class PatchApplier
             using (var manifestReader = new StreamReader(manifestStream))
             {
                 var json = await manifestReader.ReadToEndAsync(ct);
-                manifest = JsonSerializer.Deserialize<PatchManifest>(json);
+                manifest = JsonSerializer.Deserialize<PatchManifest>(json, new JsonSerializerOptions(JsonSerializerDefaults.Web));
             }
 
             if (manifest is null || string.IsNullOrEmpty(manifest.FromSha256) || string.IsNullOrEmpty(manifest.ToSha256))

@@ -303,7 +303,7 @@ public sealed class NetworkChangeReactor : BackgroundService
         var identity = _store.Load();
         return new NetworkChangeEvent(
             DeviceId: identity?.DeviceId ?? Environment.MachineName,
-            Ts: DateTimeOffset.UtcNow,
+            DetectedAt: DateTimeOffset.UtcNow,
             PreviousLocalIps: oldLocal,
             NewLocalIps: newLocal,
             PreviousWanIp: previous.WanIp,

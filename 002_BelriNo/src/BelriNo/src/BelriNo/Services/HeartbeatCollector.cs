@@ -197,20 +197,20 @@ public sealed class HeartbeatCollector
         // logged-on user list by design.
         return new Heartbeat(
             DeviceId: deviceId,
-            AtUtc: DateTimeOffset.UtcNow,
-            CpuPercent: ReadLinuxCpuPercent(),
-            MemPercent: ReadLinuxMemPercent(),
+            Ts: DateTimeOffset.UtcNow,
+            CpuPct: ReadLinuxCpuPercent(),
+            MemPct: ReadLinuxMemPercent(),
             DiskFreeBytes: freeBytes,
             DiskTotalBytes: totalBytes,
             // Debian signals reboot-required via /run/reboot-required (tmpfs).
             // Ubuntu / RHEL family use /var/run/reboot-required.
             PendingReboot: File.Exists("/run/reboot-required") || File.Exists("/var/run/reboot-required"),
-            ActionRequiredCount: 0,
+            SignalrRttMs: 0,
             LoggedOnUsers: CollectLinuxLoggedOnUsers(),
             Services: svcMap,
             IpAddresses: GetIpAddresses(),
             Volumes: volumes.Length == 0 ? null : volumes,
-            ServiceDetails: services.Length == 0 ? null : services,
+            ServicesDetailed: services.Length == 0 ? null : services,
             Access: CollectAccess(),
             Roles: null);  // role health is a Windows concept
     }
@@ -590,19 +590,19 @@ public sealed class HeartbeatCollector
 
         return new Heartbeat(
             DeviceId: deviceId,
-            AtUtc: DateTimeOffset.UtcNow,
-            CpuPercent: SafeCpu(),
-            MemPercent: SafeMemPct(),
+            Ts: DateTimeOffset.UtcNow,
+            CpuPct: SafeCpu(),
+            MemPct: SafeMemPct(),
             DiskFreeBytes: freeBytes,
             DiskTotalBytes: totalBytes,
             PendingReboot: IsPendingReboot(),
-            ActionRequiredCount: 0,
+            SignalrRttMs: 0,
             LoggedOnUsers: GetLoggedOnUsers(),
             Services: svcMap,
             IpAddresses: GetIpAddresses(),
             Volumes: volumes.Length == 0 ? null : volumes,
             // Expanded service cards (storage/services tile cards)
-            ServiceDetails: criticalSvcs.Length == 0 ? null : criticalSvcs,
+            ServicesDetailed: criticalSvcs.Length == 0 ? null : criticalSvcs,
             Access: CollectAccess(),
             Roles: CollectRoles());
     }
