@@ -70,9 +70,10 @@ public class CredentialTests
     {
         using var dir = new TempDir();
         var remote = Vault.Create(dir.Path, ("kv-bearer.txt", "kv-secret-bearer\n"));
-        using var worker = new LoopbackServer(req =>
-            req.Headers["Authorization"] != "Bearer kv-secret-bearer" ? (401, "") :
-            req.Url!.AbsolutePath == "/kv/smart-tokens/tok_1" ? (200, "kv-value") : (404, ""));
+        await using var worker = await StandIn.StartAsync("--KvBearer", "kv-secret-bearer");
+        using var put = new HttpRequestMessage(HttpMethod.Put, "/kv/smart-tokens/tok_1") { Content = new StringContent("kv-value") };
+        put.Headers.Authorization = new("Bearer", "kv-secret-bearer");
+        (await worker.Http.SendAsync(put)).EnsureSuccessStatusCode();
         var resolver = Build(
             ("Credentials:Cfkv:WorkerBaseUrl", worker.Url),
             ("Credentials:Cfkv:BearerRef", "vaultrepo://kv-bearer.txt"),

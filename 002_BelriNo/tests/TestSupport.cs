@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using BelriNo.Services;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting.Internal;
 using Microsoft.Extensions.Logging;
@@ -89,4 +90,38 @@ internal sealed class LoopbackServer : IDisposable
     public string Url => $"http://127.0.0.1:{Port}";
 
     public void Dispose() => _listener.Close();
+}
+
+/// <summary>The central-server stand-in (stubs/CentralServer), started in process on loopback.</summary>
+internal sealed class StandIn : IAsyncDisposable
+{
+    private readonly WebApplication _app;
+
+    private StandIn(WebApplication app, string url)
+    {
+        _app = app;
+        Url = url;
+        Http = new HttpClient { BaseAddress = new Uri(url) };
+    }
+
+    public string Url { get; }
+    public HttpClient Http { get; }
+
+    public static async Task<StandIn> StartAsync(params string[] args)
+    {
+        var url = $"http://[::1]:{Agent.FreePort()}";
+        var app = CentralServer.CentralServerApp.Build(["--urls", url, "--Logging:LogLevel:Default", "Warning", .. args]);
+        await app.StartAsync();
+        return new StandIn(app, url);
+    }
+
+    /// <summary>What the stand-in shows for the device.</summary>
+    public System.Text.Json.JsonElement Device(string id) =>
+        System.Text.Json.JsonDocument.Parse(Http.GetStringAsync($"/api/devices/{id}").GetAwaiter().GetResult()).RootElement;
+
+    public async ValueTask DisposeAsync()
+    {
+        Http.Dispose();
+        await _app.DisposeAsync();
+    }
 }

@@ -1,0 +1,43 @@
+// STAND-IN hub of the GALVITEC central server: see CentralServerApp.cs.
+using System.Text.Json;
+using Microsoft.AspNetCore.SignalR;
+
+namespace CentralServer;
+
+/// <summary>
+/// Admits an agent whose access token this server issued; any other is closed with a
+/// "401 Unauthorized" error, which the agent answers by enrolling again.
+/// </summary>
+public sealed class AgentHub(DeviceRegistry devices, ILogger<AgentHub> log) : Hub
+{
+    public override Task OnConnectedAsync()
+    {
+        var device = devices.ByToken(CentralServerApp.Bearer(Context.GetHttpContext()!))
+            ?? throw new HubException("401 Unauthorized: access token not issued by this server, or revoked");
+        devices.Connect(device, Context);
+        log.LogInformation("Hub connected {DeviceId} ({ConnectionId})", device.DeviceId, Context.ConnectionId);
+        return Task.CompletedTask;
+    }
+
+    public override Task OnDisconnectedAsync(Exception? exception)
+    {
+        devices.Disconnect(Context.ConnectionId);
+        return Task.CompletedTask;
+    }
+
+    public void Heartbeat(JsonElement heartbeat) => From()?.SetHeartbeat(heartbeat);
+
+    public void CommandResult(JsonElement result)
+    {
+        log.LogInformation("CommandResult {Result}", result.GetRawText());
+        if (From() is { } device) device.Add(device.CommandResults, result);
+    }
+
+    public void NetworkChanged(JsonElement change)
+    {
+        log.LogInformation("NetworkChanged {Change}", change.GetRawText());
+        if (From() is { } device) device.Add(device.NetworkChanges, change);
+    }
+
+    private DeviceRecord? From() => devices.ByConnection(Context.ConnectionId);
+}
