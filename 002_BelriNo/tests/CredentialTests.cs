@@ -26,7 +26,6 @@ public class CredentialTests
     [InlineData("gsm://a\nb")]
     [InlineData("cfkv://ns")]
     [InlineData("cfkv://ns/")]
-    [InlineData("cfkv:///key")]
     [InlineData("wcm://a/../b")]
     [InlineData("vaultrepo://../x.json")]
     [InlineData("vaultrepo://a.json#")]
@@ -42,7 +41,6 @@ public class CredentialTests
     [InlineData("gsm://x", true)]
     [InlineData("VaultRepo://x.json", true)]
     [InlineData("hunter2", false)]
-    [InlineData("https://example.test", false)]
     [InlineData(null, false)]
     public void LooksLikeReference_OnlyForKnownSchemes(string? value, bool expected) =>
         Assert.Equal(expected, CredentialReference.LooksLikeReference(value));

@@ -14,7 +14,7 @@ public sealed class AgentHub(DeviceRegistry devices, ILogger<AgentHub> log) : Hu
     {
         var device = devices.ByToken(CentralServerApp.Bearer(Context.GetHttpContext()!))
             ?? throw new HubException("401 Unauthorized: access token not issued by this server, or revoked");
-        devices.Connect(device, Context);
+        device.Connection = Context;
         log.LogInformation("Hub connected {DeviceId} ({ConnectionId})", device.DeviceId, Context.ConnectionId);
         return Task.CompletedTask;
     }

@@ -60,8 +60,6 @@ public sealed class DeviceRegistry
     public DeviceRecord? ByConnection(string connectionId) =>
         _devices.Values.FirstOrDefault(d => d.ConnectionId == connectionId);
 
-    public void Connect(DeviceRecord device, HubCallerContext connection) => device.Connection = connection;
-
     public void Disconnect(string connectionId)
     {
         if (ByConnection(connectionId) is { } device) device.Connection = null;
