@@ -31,7 +31,7 @@ public class MonitorTests
     }
 
     [Fact]
-    public void UpdateCheck_UpToDate_ThenInstallerHashMismatch()
+    public void UpdateCheck_UpToDate_ThenInstallerHashMismatch_ThenAlteredSignedInstaller()
     {
         var installer = Encoding.ASCII.GetBytes("not really an installer");
         var manifest = "";
@@ -70,6 +70,14 @@ public class MonitorTests
         updater.RequestForceCheck();
         PumpUntil(() => status.Text.Length > 0);
         Assert.Equal("Update failed: Installer hash mismatch.", status.Text);
+
+        installer = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", "altered-signed-setup.exe"));
+        using (var sha = System.Security.Cryptography.SHA256.Create())
+            manifest = Manifest("9.9.9", $"http://127.0.0.1:{port}/SolraTec-Setup-9.9.9.exe",
+                BitConverter.ToString(sha.ComputeHash(installer)).Replace("-", ""), "00ACBA87BE2D15909AA0EF7E2F71F925A23E25C4");
+        updater.RequestForceCheck();
+        PumpUntil(() => !status.Text.Contains("hash mismatch"));
+        Assert.Equal("Update failed: Code signature check failed.", status.Text);
     }
 
     [Fact]
@@ -97,9 +105,9 @@ public class MonitorTests
         Assert.True(got.Connected);
     }
 
-    private static string Manifest(string version, string url, string sha256) =>
+    private static string Manifest(string version, string url, string sha256, string thumbprint = "AB") =>
         "{\"defaultChannel\":\"stable\",\"pushGeneration\":0,\"channels\":{\"stable\":{" +
-        $"\"version\":\"{version}\",\"url\":\"{url}\",\"sha256\":\"{sha256}\",\"signedByThumbprint\":\"AB\"," +
+        $"\"version\":\"{version}\",\"url\":\"{url}\",\"sha256\":\"{sha256}\",\"signedByThumbprint\":\"{thumbprint}\"," +
         "\"publishedAt\":\"2026-01-01T00:00:00Z\",\"generation\":0}}}";
 
     private static int FreePort()

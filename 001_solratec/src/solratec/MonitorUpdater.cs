@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using BelriNo.Services;
 using Microsoft.Win32;
 
 namespace SolraTec;
@@ -265,6 +266,8 @@ internal sealed class MonitorUpdater : IDisposable
     {
         try
         {
+            // The signature must match the file and chain to a trusted root before its signer counts.
+            if (!Authenticode.IsTrusted(path)) return false;
             using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
             return string.Equals(
                 cert.Thumbprint,

@@ -232,6 +232,8 @@ public sealed class UpdaterService : BackgroundService
         if (!OperatingSystem.IsWindows()) return false;
         try
         {
+            // The signature must match the file and chain to a trusted root before its signer counts.
+            if (!Authenticode.IsTrusted(path)) return false;
             using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
             return string.Equals(cert.Thumbprint, expectedThumbprint.Replace(" ", ""), StringComparison.OrdinalIgnoreCase);
         }
