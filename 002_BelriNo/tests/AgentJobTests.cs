@@ -56,10 +56,16 @@ public class AgentJobTests
         var httpFactory = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
         var sentinel = new GpuSentinelService(NullLogger<GpuSentinelService>.Instance, cfg, httpFactory, new IdentityStore(dir.Path));
         var api = new PoolNodeApi(sentinel, cfg, NullLogger<PoolNodeApi>.Instance);
+        // The tray's sidecar posts for this node: the sentinel skips its POST but still probes.
+        var home = Environment.GetEnvironmentVariable("HOME");
+        var logs = Directory.CreateDirectory(Path.Combine(dir.Path, ".local", "share", "com.ellabex.tray", "sentinel-logs"));
+        File.WriteAllText(Path.Combine(logs.FullName, "gpu-sentinel-sidecar.log"), "posted\n");
+        Environment.SetEnvironmentVariable("HOME", dir.Path);
 
         await sentinel.StartAsync(CancellationToken.None);
         await api.StartAsync(CancellationToken.None);
-        await Agent.Until(() => sentinel.Latest.Ts > DateTimeOffset.MinValue);
+        try { await Agent.Until(() => sentinel.Latest.Ts > DateTimeOffset.MinValue); }
+        finally { Environment.SetEnvironmentVariable("HOME", home); }
         using var http = new HttpClient();
         var served = JsonSerializer.Deserialize<SentinelSnapshot>(await http.GetStringAsync($"http://127.0.0.1:{port}/"))!;
         await api.StopAsync(CancellationToken.None);
@@ -90,18 +96,30 @@ public class AgentJobTests
     }
 
     [Fact]
-    public async Task NetworkChangeReactor_StartupCheckWritesTheSnapshot()
+    public async Task NetworkChangeReactor_StartupCheckReportsAChangeToTheIdentitysServer_AndWritesTheSnapshot()
     {
         using var dir = new TempDir();
+        string? reported = null;
+        using var server = new LoopbackServer(req =>
+        {
+            if (req.Url!.AbsolutePath == "/api/agent/network-change") reported = req.Headers["Authorization"];
+            return (200, "");
+        });
         var store = new IdentityStore(dir.Path);
+        store.Save(new Identity("dev-1", "tok", DateTimeOffset.UtcNow.AddDays(1), server.Url));
         var (_, hub) = Agent.Worker(store, Agent.Config());
         var path = Path.Combine(PlatformPaths.IdentityDirectory, "last-network-snapshot.json");
+        Directory.CreateDirectory(PlatformPaths.IdentityDirectory);
+        File.WriteAllText(path, "{\"LocalIps\": [{\"Ipv4\": \"203.0.113.9\"}], \"WanIp\": null, \"Ts\": \"2026-01-01T00:00:00Z\"}");
+        File.SetLastWriteTimeUtc(path, new DateTime(2026, 1, 1));
         var started = DateTime.UtcNow.AddSeconds(-1);
         var reactor = new NetworkChangeReactor(hub, store, NullLogger<NetworkChangeReactor>.Instance);
 
         await reactor.StartAsync(CancellationToken.None);
-        await Agent.Until(() => File.Exists(path) && File.GetLastWriteTimeUtc(path) >= started);
+        await Agent.Until(() => File.GetLastWriteTimeUtc(path) >= started);
         await reactor.StopAsync(CancellationToken.None);
+
+        Assert.Equal("Bearer tok", reported);
 
         using var doc = JsonDocument.Parse(File.ReadAllText(path));
         var saved = doc.RootElement.GetProperty("LocalIps").EnumerateArray().Select(i => i.GetProperty("Ipv4").GetString());

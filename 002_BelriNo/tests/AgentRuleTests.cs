@@ -87,6 +87,13 @@ public class AgentRuleTests
         Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(10));
     }
 
+    [Theory]
+    [InlineData("1.0.1", "1.0.0.0", true)]
+    [InlineData("2.1.0-beta", "2.1.0.0", false)]
+    [InlineData("latest", "1.0.0.0", false)]
+    public void IsNewer_ComparesTheNumericVersion(string remote, string current, bool expected) =>
+        Assert.Equal(expected, UpdaterService.IsNewer(remote, current));
+
     [Fact]
     public void ReconnectBackoff_GrowsWithEachAttemptUpToTheCap()
     {

@@ -116,6 +116,37 @@ public class CredentialTests
     }
 
     [Fact]
+    public async Task VaultRepo_SendsTheGitTokenAsAHeaderThatNoCommandLineShows()
+    {
+        using var dir = new TempDir();
+        string? header = null;
+        var onCommandLine = false;
+        using var server = new LoopbackServer(req =>
+        {
+            if (req.Url!.AbsolutePath == "/kv/tokens/git") return (200, "git-token-1");
+            header = req.Headers["Authorization"];
+            onCommandLine = Directory.GetDirectories("/proc").Any(p => ReadCommandLine(p).Contains("git-token") || ReadCommandLine(p).Contains(header ?? "none"));
+            return (404, "");
+        });
+        var resolver = Build(
+            ("Credentials:Cfkv:WorkerBaseUrl", server.Url),
+            ("Credentials:VaultRepo:RemoteUrl", server.Url + "/vault.git"),
+            ("Credentials:VaultRepo:RootPath", Path.Combine(dir.Path, "clone")),
+            ("Credentials:VaultRepo:GitTokenRef", "cfkv://tokens/git"));
+
+        await Assert.ThrowsAsync<CredentialResolutionException>(() => resolver.ResolveAsync("vaultrepo://a.txt", default));
+        Assert.Equal("Basic " + Convert.ToBase64String("x-access-token:git-token-1"u8.ToArray()), header);
+        Assert.False(onCommandLine);
+
+        static string ReadCommandLine(string proc)
+        {
+            try { return File.ReadAllText(Path.Combine(proc, "cmdline")).Replace('\0', ' '); }
+            catch (IOException) { return ""; }
+            catch (UnauthorizedAccessException) { return ""; }
+        }
+    }
+
+    [Fact]
     public async Task Gsm_DecodesThePayloadOfTheSecretVersion()
     {
         using var google = new LoopbackServer(req => req.Url!.AbsolutePath switch

@@ -48,6 +48,32 @@ public class ServerJobTests
     }
 
     [Fact]
+    public async Task StaleIdentityAtStart_IsRefusedAndTheAgentEnrollsAgain()
+    {
+        await using var server = await StandIn.StartAsync();
+        using var dir = new TempDir();
+        var store = new IdentityStore(dir.Path);
+        store.Save(new Identity("gone", "not-issued", DateTimeOffset.UtcNow.AddDays(1), server.Url));
+        var (worker, hub) = Agent.Worker(store, Agent.Config(("Galvitec:ServerUrl", server.Url)));
+
+        await worker.StartAsync(CancellationToken.None);
+        await Agent.Until(() => store.Load() is { DeviceId: not "gone" } && hub.IsConnected, 45);
+        await worker.StopAsync(CancellationToken.None);
+        await hub.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task ForcedRebuild_CountsTheDownTimeFromTheRebuild()
+    {
+        await using var agent = await EnrolledAgent.StartAsync();
+        await Task.Delay(2000);
+
+        var dead = agent.Store.Load()! with { ServerUrl = "http://[::1]:1" };
+        await Assert.ThrowsAnyAsync<Exception>(() => agent.Hub.ForceRebuildAsync(dead, CancellationToken.None));
+        Assert.InRange(agent.Hub.DisconnectedFor, TimeSpan.Zero, TimeSpan.FromSeconds(1));
+    }
+
+    [Fact]
     public async Task UpdatePush_AbortsWhenTheInstallerHashDoesNotMatch()
     {
         using var updates = new TempDir();

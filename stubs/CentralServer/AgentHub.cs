@@ -5,8 +5,9 @@ using Microsoft.AspNetCore.SignalR;
 namespace CentralServer;
 
 /// <summary>
-/// Admits an agent whose access token this server issued; any other is closed with a
-/// "401 Unauthorized" error, which the agent answers by enrolling again.
+/// Admits an agent whose access token this server issued. The hub's HTTP requests with any other
+/// token are refused with 401 (CentralServerApp); one revoked between negotiate and connect is
+/// closed with a "401 Unauthorized" error. The agent answers both by enrolling again.
 /// </summary>
 public sealed class AgentHub(DeviceRegistry devices, ILogger<AgentHub> log) : Hub
 {

@@ -22,6 +22,11 @@ public static class CentralServerApp
         var updates = app.Configuration["Updates"] ?? Path.Combine(AppContext.BaseDirectory, "updates");
 
         app.MapHub<AgentHub>("/agent-hub");
+        // Like the real server, the hub answers a token it did not issue, or revoked, with HTTP 401.
+        app.Use((http, next) => http.Request.Path.StartsWithSegments("/agent-hub")
+            && http.RequestServices.GetRequiredService<DeviceRegistry>().ByToken(Bearer(http)) is null
+                ? Results.Unauthorized().ExecuteAsync(http)
+                : next(http));
 
         app.MapPost("/api/agent/enroll", (JsonElement request, DeviceRegistry devices) =>
         {

@@ -65,12 +65,12 @@ public sealed class DeviceRegistry
         if (ByConnection(connectionId) is { } device) device.Connection = null;
     }
 
-    /// <summary>Revokes the device's token and drops its hub connection.</summary>
+    /// <summary>Revokes the device's token and drops its hub connection, as a network failure would.</summary>
     public bool Revoke(string id)
     {
         if (Find(id) is not { } device) return false;
         device.Revoked = true;
-        device.Connection?.Abort();
+        device.Connection?.GetHttpContext()?.Abort();
         return true;
     }
 

@@ -293,9 +293,11 @@ internal sealed class MonitorUpdater : IDisposable
 
     private static bool IsNewer(string remote, string current)
     {
-        if (Version.TryParse(remote, out var r) && Version.TryParse(current, out var c))
+        // A pre-release or build suffix ("2.1.0-beta", "2.1.0+abc") compares by its numeric part;
+        // a version that is not numeric at all is never newer.
+        if (Version.TryParse(remote.Split('-', '+')[0], out var r) && Version.TryParse(current.Split('-', '+')[0], out var c))
             return r > c;
-        return !string.Equals(remote, current, StringComparison.OrdinalIgnoreCase);
+        return false;
     }
 
     private static void TryDelete(string path)

@@ -99,6 +99,7 @@ public sealed class GpuSentinelService : BackgroundService
                 if (TraySidecarLooksActive(loopIntervalSec))
                 {
                     _log.LogDebug("GpuSentinelService: galvitec-tray's sentinel_sidecar looks active -- skipping this cycle's POST to avoid a duplicate heartbeat.");
+                    await SendHeartbeatAsync(stoppingToken, post: false);
                 }
                 else
                 {
@@ -175,7 +176,7 @@ public sealed class GpuSentinelService : BackgroundService
         }
     }
 
-    private async Task SendHeartbeatAsync(CancellationToken ct)
+    private async Task SendHeartbeatAsync(CancellationToken ct, bool post = true)
     {
         var token = _cfg["Sentinel:Token"] ?? _cfg["Agent:MasterEnrollmentToken"];
         var gpus = DetectGpus();
@@ -190,6 +191,7 @@ public sealed class GpuSentinelService : BackgroundService
             UptimeSec: uptimeSec,
             Gpus: gpus,
             Npus: npus);
+        if (!post) return;
 
         if (string.IsNullOrWhiteSpace(token))
         {
@@ -304,8 +306,10 @@ public sealed class GpuSentinelService : BackgroundService
             };
             using var proc = Process.Start(psi);
             if (proc is null) return list;
-            var output = proc.StandardOutput.ReadToEnd();
-            proc.WaitForExit(5000);
+            var outputTask = proc.StandardOutput.ReadToEndAsync();
+            _ = proc.StandardError.ReadToEndAsync();
+            if (!proc.WaitForExit(5000)) { proc.Kill(); return list; }
+            var output = outputTask.GetAwaiter().GetResult();
             if (proc.ExitCode != 0) return list;
 
             foreach (var line in output.Split('\n'))
@@ -363,7 +367,7 @@ public sealed class GpuSentinelService : BackgroundService
                 if (line.Contains("NVIDIA", StringComparison.OrdinalIgnoreCase)) displayName = "NVIDIA";
                 else if (line.Contains("Intel", StringComparison.OrdinalIgnoreCase)) displayName = "Intel";
                 else if (line.Contains("AMD", StringComparison.OrdinalIgnoreCase) ||
-                         line.Contains("ATI", StringComparison.OrdinalIgnoreCase)) displayName = "AMD";
+                         line.Contains("ATI")) displayName = "AMD";  // case-sensitive: "compatible" holds "ati"
                 list.Add(new GpuStat(
                     Index: idx++,
                     Name: line.Trim(),
@@ -461,10 +465,13 @@ public sealed class GpuSentinelService : BackgroundService
             var cat = new PerformanceCounterCategory("GPU Engine");
             var instanceNames = cat.GetInstanceNames();
             double sum = 0;
-            foreach (var iname in instanceNames)
+            // A fresh counter's first sample is always 0: prime every one, wait a second, then read.
+            var counters = instanceNames.Select(i => new PerformanceCounter("GPU Engine", "Utilization Percentage", i, readOnly: true)).ToList();
+            foreach (var c in counters) c.NextValue();
+            Thread.Sleep(1000);
+            foreach (var c in counters)
             {
-                using var c = new PerformanceCounter("GPU Engine", "Utilization Percentage", iname, readOnly: true);
-                sum += c.NextValue();
+                using (c) sum += c.NextValue();
             }
             summedUtil = (int)Math.Round(Math.Min(100.0, sum));
         }

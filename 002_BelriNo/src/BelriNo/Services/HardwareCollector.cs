@@ -139,8 +139,9 @@ public sealed class HardwareCollector
             };
             using var p = Process.Start(psi);
             if (p is null) return null;
-            var outp = p.StandardOutput.ReadToEnd();
+            var outTask = p.StandardOutput.ReadToEndAsync();
             if (!p.WaitForExit(3000)) { p.Kill(); return null; }
+            var outp = outTask.GetAwaiter().GetResult();
 
             var rows = new List<GpuSpec>();
             int idx = 0;

@@ -99,7 +99,16 @@ public sealed class MajiChatUpdater(ILogger<MajiChatUpdater> log, IIdentityStore
         using var proc = Process.Start(psi)!;
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(InstallTimeout);
-        await proc.WaitForExitAsync(timeout.Token);
+        try
+        {
+            await proc.WaitForExitAsync(timeout.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            try { proc.Kill(entireProcessTree: true); } catch { /* already gone */ }
+            UpdaterService.TryDelete(installer);
+            throw;
+        }
         return proc.ExitCode;
     }
 

@@ -28,6 +28,7 @@ public sealed class UpdaterService : BackgroundService
     private readonly IIdentityStore _store;
     private readonly IConfiguration _cfg;
     private readonly HubManager _hub;
+    private int _busy;
 
     public UpdaterService(ILogger<UpdaterService> log, IIdentityStore store, IConfiguration cfg, HubManager hub)
     {
@@ -63,6 +64,8 @@ public sealed class UpdaterService : BackgroundService
 
     private async Task TryApplyAsync(bool force, CancellationToken ct)
     {
+        // One pass at a time: a push or forced check during a pass would write the same download.
+        if (Interlocked.Exchange(ref _busy, 1) == 1) return;
         try
         {
             var channel = _cfg["Updater:Channel"] ?? "stable";
@@ -72,7 +75,7 @@ public sealed class UpdaterService : BackgroundService
             if (id is null) return;
             var baseUrl = ResolveUpdateBaseUrl(_cfg, id.ServerUrl);
 
-            var manifest = await FetchManifest(baseUrl, ct);
+            var manifest = await FetchManifest(baseUrl, _log, ct);
             if (manifest is null) return;
             if (!manifest.Channels.TryGetValue(channel, out var ch))
             {
@@ -127,6 +130,10 @@ public sealed class UpdaterService : BackgroundService
         {
             _log.LogWarning(ex, "Updater pass failed");
         }
+        finally
+        {
+            Interlocked.Exchange(ref _busy, 0);
+        }
     }
 
     /// <summary>Resolves the base URL update manifests are served from.
@@ -172,6 +179,13 @@ public sealed class UpdaterService : BackgroundService
             // ch.Sha256 (the full installer's hash) is what the patched output is checked against.
             var ok = await PatchApplier.TryApplyAsync(runningExe, patchFile, ch.Sha256, patchedExe, _log, ct);
             TryDelete(patchFile);
+            // The patched build is the full installer's bytes: it passes the same signer check.
+            if (ok && !string.IsNullOrEmpty(ch.SignedByThumbprint) && !VerifySigner(patchedExe, ch.SignedByThumbprint))
+            {
+                _log.LogWarning("Authenticode signer check failed on the patched build; discarding patch");
+                TryDelete(patchedExe);
+                return null;
+            }
             return ok ? patchedExe : null;
         }
         catch (Exception ex)
@@ -181,7 +195,7 @@ public sealed class UpdaterService : BackgroundService
         }
     }
 
-    private static async Task<ManifestDto?> FetchManifest(string serverUrl, CancellationToken ct)
+    private static async Task<ManifestDto?> FetchManifest(string serverUrl, ILogger log, CancellationToken ct)
     {
         var os = OperatingSystem.IsWindows() ? "win" : OperatingSystem.IsMacOS() ? "osx" : OperatingSystem.IsLinux() ? "linux" : "";
         using var http = new HttpClient { BaseAddress = new Uri(serverUrl), Timeout = TimeSpan.FromSeconds(20) };
@@ -189,8 +203,9 @@ public sealed class UpdaterService : BackgroundService
         {
             return await http.GetFromJsonAsync<ManifestDto>($"/api/agent-updates/manifest?os={os}", ct);
         }
-        catch
+        catch (Exception ex)
         {
+            log.LogWarning(ex, "Update manifest fetch failed: {Url}", serverUrl);
             return null;
         }
     }
@@ -324,8 +339,10 @@ public sealed class UpdaterService : BackgroundService
 
     internal static bool IsNewer(string remote, string current)
     {
-        if (Version.TryParse(remote, out var r) && Version.TryParse(current, out var c)) return r > c;
-        return string.Compare(remote, current, StringComparison.OrdinalIgnoreCase) != 0;
+        // A pre-release or build suffix ("2.1.0-beta", "2.1.0+abc") compares by its numeric part;
+        // a version that is not numeric at all is never newer.
+        if (Version.TryParse(remote.Split('-', '+')[0], out var r) && Version.TryParse(current.Split('-', '+')[0], out var c)) return r > c;
+        return false;
     }
 
     internal static void TryDelete(string path)

@@ -108,10 +108,12 @@ public sealed class VaultRepoCredentialProvider : ICredentialProvider
         psi.Environment["GIT_TERMINAL_PROMPT"] = "0";
         if (!string.IsNullOrEmpty(token))
         {
-            // Sent as a header so the token never lands in the clone's remote URL or config.
+            // Sent as a header, configured through git's environment so the token never lands in the
+            // clone's remote URL or config, nor in the command line other users can read.
             var basic = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{_opts.GitUsername}:{token}"));
-            psi.ArgumentList.Add("-c");
-            psi.ArgumentList.Add($"http.extraHeader=Authorization: Basic {basic}");
+            psi.Environment["GIT_CONFIG_COUNT"] = "1";
+            psi.Environment["GIT_CONFIG_KEY_0"] = "http.extraHeader";
+            psi.Environment["GIT_CONFIG_VALUE_0"] = $"Authorization: Basic {basic}";
         }
         foreach (var arg in args)
         {

@@ -112,13 +112,14 @@ public sealed class HubManager : IAsyncDisposable
         {
             var old = _conn;
             _conn = null;
-            _cache.SetConnected(false);
+            MarkDisconnected();
             _log.LogInformation("Disposing previous HubConnection before reconnecting (full client rebuild).");
             try { await old.DisposeAsync(); } catch { }
         }
 
         var url = id.ServerUrl.TrimEnd('/') + "/agent-hub";
         var brief = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0.0.0";
+        var retry = new InfiniteRetryPolicy();
         var conn = new HubConnectionBuilder()
             .WithUrl(url, opt =>
             {
@@ -132,8 +133,8 @@ public sealed class HubManager : IAsyncDisposable
                 // Every connection takes its HttpMessageHandler from the resolver.
                 opt.HttpMessageHandlerFactory = _ => _dns.CreateHandler();
             })
-            // Never give up; retries back off with ±20% jitter so reconnects spread out.
-            .WithAutomaticReconnect(new InfiniteRetryPolicy())
+            // Never give up unless the server rejects the identity; retries back off with ±20% jitter so reconnects spread out.
+            .WithAutomaticReconnect(retry)
             .Build();
 
         conn.On<AgentCommand>("RunCommand", cmd =>
@@ -204,7 +205,7 @@ public sealed class HubManager : IAsyncDisposable
             if (!ReferenceEquals(conn, _conn)) return;
             MarkDisconnected();
             _log.LogWarning(err, "SignalR closed");
-            if (LooksLikeAuthFailure(err) && OnAuthFailure is not null)
+            if (LooksLikeAuthFailure(retry.Rejection ?? err) && OnAuthFailure is not null)
             {
                 _log.LogWarning("Treating close as auth failure — triggering re-enrollment");
                 try { await OnAuthFailure(); }
@@ -325,6 +326,8 @@ public sealed class HubManager : IAsyncDisposable
                     nextWait = ReconnectBackoff.NextDelay(attempt);
                     _log.LogWarning(ex, "Supervisor rebuild #{Attempt} failed; next attempt in {Wait:0.0}s (never gives up).",
                         attempt, nextWait.TotalSeconds);
+                    // A rejected identity never heals by rebuilding: re-enroll, as the Closed handler does.
+                    if (LooksLikeAuthFailure(ex) && OnAuthFailure is not null) await OnAuthFailure();
                 }
             }
             catch (Exception ex)
@@ -397,8 +400,8 @@ public sealed class HubManager : IAsyncDisposable
             || s.Contains("forbidden", StringComparison.OrdinalIgnoreCase);
     }
 
-    // Delays for SignalR's automatic reconnect; the last one repeats forever. Each gets
-    // ±20% jitter so reconnects across agents don't synchronize.
+    // Delays for SignalR's automatic reconnect; the last one repeats until the server rejects
+    // the identity. Each gets ±20% jitter so reconnects across agents don't synchronize.
     private static readonly TimeSpan[] Delays =
     {
         TimeSpan.FromSeconds(2),
@@ -409,8 +412,17 @@ public sealed class HubManager : IAsyncDisposable
 
     private sealed class InfiniteRetryPolicy : IRetryPolicy
     {
+        /// <summary>The auth failure that ended the retries; Closed then reports only "retries exhausted".</summary>
+        public Exception? Rejection { get; private set; }
+
         public TimeSpan? NextRetryDelay(RetryContext ctx)
         {
+            // A rejected identity never heals by retrying: stop, so Closed triggers re-enrollment.
+            if (LooksLikeAuthFailure(ctx.RetryReason))
+            {
+                Rejection = ctx.RetryReason;
+                return null;
+            }
             var baseDelay = Delays[Math.Min((int)ctx.PreviousRetryCount, Delays.Length - 1)];
             var jitter = 1.0 + 0.2 * (Random.Shared.NextDouble() * 2 - 1);
             return TimeSpan.FromMilliseconds(baseDelay.TotalMilliseconds * jitter);

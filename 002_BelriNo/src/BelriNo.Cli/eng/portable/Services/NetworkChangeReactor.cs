@@ -97,7 +97,9 @@ public sealed class NetworkChangeReactor : BackgroundService
         var now = DateTimeOffset.UtcNow;
         if (!isStartupCheck && now - _lastReconnect < MinReconnectGap)
         {
-            _log.LogDebug("Network change ignored — last reconnect was {Ago}s ago.", (now - _lastReconnect).TotalSeconds);
+            _log.LogDebug("Network change deferred — last reconnect was {Ago}s ago.", (now - _lastReconnect).TotalSeconds);
+            // Re-arm for the end of the gap, so a change with no later event is still handled.
+            _debounceTimer?.Change(MinReconnectGap - (now - _lastReconnect), Timeout.InfiniteTimeSpan);
             return;
         }
 
@@ -139,7 +141,7 @@ public sealed class NetworkChangeReactor : BackgroundService
                 return;
             }
 
-            _log.LogInformation("Network address change detected. Disposing hub and reconnecting to {Url} ...", CanonicalServerUrl);
+            _log.LogInformation("Network address change detected. Disposing hub and reconnecting ...");
             var identity = _store.Load();
             if (identity is null)
             {
@@ -147,8 +149,8 @@ public sealed class NetworkChangeReactor : BackgroundService
                 return;
             }
 
-            // Always reconnect to the canonical server URL, even if the stored identity points elsewhere.
-            if (!string.Equals(identity.ServerUrl, CanonicalServerUrl, StringComparison.OrdinalIgnoreCase))
+            // Reconnect to the server the identity was enrolled with; the canonical URL only when it names none.
+            if (string.IsNullOrWhiteSpace(identity.ServerUrl))
             {
                 identity = identity with { ServerUrl = CanonicalServerUrl };
             }
@@ -208,8 +210,10 @@ public sealed class NetworkChangeReactor : BackgroundService
         {
             var identity = _store.Load();
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+            // The identity's own server: its bearer goes nowhere else.
+            var serverUrl = string.IsNullOrWhiteSpace(identity?.ServerUrl) ? CanonicalServerUrl : identity.ServerUrl;
             using var req = new HttpRequestMessage(HttpMethod.Post,
-                CanonicalServerUrl.TrimEnd('/') + "/api/agent/network-change")
+                serverUrl.TrimEnd('/') + "/api/agent/network-change")
             {
                 Content = JsonContent.Create(evt),
             };

@@ -302,7 +302,7 @@ public sealed class HeartbeatCollector
                     var label = string.IsNullOrWhiteSpace(d.VolumeLabel) ? null : d.VolumeLabel;
                     var fs    = string.IsNullOrWhiteSpace(d.DriveFormat) ? null : d.DriveFormat;
                     var isSys = !string.IsNullOrEmpty(systemDriveRoot)
-                        && d.Name.StartsWith(systemDriveRoot, StringComparison.OrdinalIgnoreCase);
+                        && string.Equals(d.Name, systemDriveRoot, StringComparison.OrdinalIgnoreCase);
                     list.Add(new VolumeInfo(letter, label, fs, d.TotalSize, d.AvailableFreeSpace, kind, isSys));
                 }
                 catch { /* individual drive failure shouldn't drop the whole list */ }
@@ -505,12 +505,15 @@ public sealed class HeartbeatCollector
             };
             using var p = Process.Start(psi);
             if (p is null) return Unhealthy(role, "could not start fragment");
-            var stdout = p.StandardOutput.ReadToEnd();
+            // Both pipes drain while we wait, so a chatty or hung fragment can't block past the timeout.
+            var stdoutTask = p.StandardOutput.ReadToEndAsync();
+            _ = p.StandardError.ReadToEndAsync();
             if (!p.WaitForExit(20_000))
             {
                 try { p.Kill(entireProcessTree: true); } catch { }
                 return Unhealthy(role, "fragment timed out");
             }
+            var stdout = stdoutTask.GetAwaiter().GetResult();
             return ParseFragment(role, stdout) ?? Unhealthy(role, "fragment produced no JSON health object");
         }
         catch (Exception ex)
