@@ -61,7 +61,7 @@ public class MonitorTests
         using var updater = new MonitorUpdater(new UpdateStatusNotifier(tray, form));
         var status = form.Controls.OfType<Label>().Single();
 
-        manifest = Manifest("1.0.0", $"http://127.0.0.1:{port}/SolraTec-Setup-1.0.0.exe", "00");
+        manifest = Manifest("1.0.0-beta", $"http://127.0.0.1:{port}/SolraTec-Setup-1.0.0.exe", "00");
         updater.RequestForceCheck();
         PumpUntil(() => tray.BalloonTipText.StartsWith("Up to date"));
         Assert.Equal("Up to date — v1.0.0 (stable)", tray.BalloonTipText);
