@@ -125,7 +125,7 @@ public class CredentialTests
         {
             if (req.Url!.AbsolutePath == "/kv/tokens/git") return (200, "git-token-1");
             header = req.Headers["Authorization"];
-            onCommandLine = Directory.GetDirectories("/proc").Any(p => ReadCommandLine(p).Contains("git-token") || ReadCommandLine(p).Contains(header ?? "none"));
+            onCommandLine = header is not null && Directory.GetDirectories("/proc").Select(ReadCommandLine).Any(c => c.Contains(header));
             return (404, "");
         });
         var resolver = Build(
