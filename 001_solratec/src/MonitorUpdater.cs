@@ -41,7 +41,7 @@ internal sealed class MonitorUpdater : IDisposable
         }
 
         var current = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-        var currentStr = current is not null ? $"{current!.Major}.{current.Minor}.{current.Build}" : "0.0.0";
+        var currentStr = current is not null ? $"{current.Major}.{current.Minor}.{current.Build}" : "0.0.0";
 
         try
         {

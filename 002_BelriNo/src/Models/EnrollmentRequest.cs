@@ -7,7 +7,7 @@ namespace BelriNo.Models;
 /// OsFriendly is the human-readable Windows product line
 /// (e.g. "Windows 11 Pro (24H2 / Build 26100)") — falls back to null on Windows
 /// Server SKUs without a friendly-name mapping, in which case the agent's
-/// LocalSystemInfo.ResolveOsFriendly hands off to GalvitecOps-side parsing.
+/// OsInfo.GetFriendlyOs hands off to GalvitecOps-side parsing.
 /// </summary>
 public sealed record EnrollmentRequest(
     string Hostname,

@@ -40,7 +40,7 @@ public sealed class EnrollmentClient(
         var hostname = Environment.MachineName;
         var osVersion = Environment.OSVersion.VersionString;
         var osFriendly = OsInfo.GetFriendlyOs();
-        var shellVersion = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0.0.0";
+        var agentVersion = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0.0.0";
 
         using var http = new HttpClient(dns.CreateHandler())
         {
@@ -48,7 +48,7 @@ public sealed class EnrollmentClient(
             Timeout = TimeSpan.FromSeconds(30),
         };
 
-        var req = new EnrollmentRequest(hostname, osVersion, shellVersion, "", productKey, osFriendly);
+        var req = new EnrollmentRequest(hostname, osVersion, agentVersion, "", productKey, osFriendly);
         log.LogInformation("Enrolling with {Server} as {Hostname}", serverUrl, hostname);
 
         var resp = await http.PostAsJsonAsync("/api/agent/enroll", req, ct);

@@ -24,7 +24,7 @@ namespace BelriNo.Services;
 ///     auth to Sentinel:HeartbeatUrl, or else to each GeneralApiBases + HeartbeatPath
 ///     until one responds.
 ///   - Local snapshot (`Latest`) is exposed via a singleton accessor so
-///     PoolNodeApiService can serve freshly-probed GPU data without
+///     PoolNodeApi can serve freshly-probed GPU data without
 ///     duplicating the probe logic.
 ///   - The POST is skipped for a cycle while the tray's sidecar log is fresh.
 ///
@@ -56,9 +56,9 @@ public sealed class GpuSentinelService : BackgroundService
     private readonly ILogger<GpuSentinelService> _log;
     private readonly IConfiguration _cfg;
     private readonly IHttpClientFactory _httpFactory;
-    private readonly IIdentityStore _identity;
+    private readonly IIdentityStore _store;
 
-    // Latest snapshot. Volatile so PoolNodeApiService reads see writes.
+    // Latest snapshot. Volatile so PoolNodeApi reads see writes.
     private volatile SentinelSnapshot _last = SentinelSnapshot.Empty;
 
     public SentinelSnapshot Latest => _last;
@@ -67,12 +67,12 @@ public sealed class GpuSentinelService : BackgroundService
         ILogger<GpuSentinelService> log,
         IConfiguration cfg,
         IHttpClientFactory httpFactory,
-        IIdentityStore identity)
+        IIdentityStore store)
     {
         _log = log;
         _cfg = cfg;
         _httpFactory = httpFactory;
-        _identity = identity;
+        _store = store;
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -184,7 +184,7 @@ public sealed class GpuSentinelService : BackgroundService
         var uptimeSec = (int)(DateTimeOffset.UtcNow - StartTime).TotalSeconds;
         var nodeName = Environment.MachineName;
 
-        // Update the singleton snapshot for PoolNodeApiService to read.
+        // Update the singleton snapshot for PoolNodeApi to read.
         _last = new SentinelSnapshot(
             Node: nodeName,
             Ts: DateTimeOffset.UtcNow,
@@ -363,15 +363,15 @@ public sealed class GpuSentinelService : BackgroundService
             {
                 if (!line.Contains("VGA compatible controller") &&
                     !line.Contains("3D controller")) continue;
-                var displayName = "Unknown";
-                if (line.Contains("NVIDIA", StringComparison.OrdinalIgnoreCase)) displayName = "NVIDIA";
-                else if (line.Contains("Intel", StringComparison.OrdinalIgnoreCase)) displayName = "Intel";
+                var vendor = "Unknown";
+                if (line.Contains("NVIDIA", StringComparison.OrdinalIgnoreCase)) vendor = "NVIDIA";
+                else if (line.Contains("Intel", StringComparison.OrdinalIgnoreCase)) vendor = "Intel";
                 else if (line.Contains("AMD", StringComparison.OrdinalIgnoreCase) ||
-                         line.Contains("ATI")) displayName = "AMD";  // case-sensitive: "compatible" holds "ati"
+                         line.Contains("ATI")) vendor = "AMD";  // case-sensitive: "compatible" holds "ati"
                 list.Add(new GpuStat(
                     Index: idx++,
                     Name: line.Trim(),
-                    Vendor: displayName,
+                    Vendor: vendor,
                     VramTotalMb: 0, VramUsedMb: 0, UtilPct: 0));
             }
         }

@@ -149,8 +149,8 @@ public sealed class HardwareCollector
             {
                 var parts = raw.Split(',', StringSplitOptions.TrimEntries);
                 if (parts.Length < 3) continue;
-                long? vramMb = long.TryParse(parts[1], out var v) ? v * 1024L * 1024L : null;
-                rows.Add(new GpuSpec(idx++, parts[0], "NVIDIA", vramMb, parts[2]));
+                long? vramBytes = long.TryParse(parts[1], out var v) ? v * 1024L * 1024L : null;
+                rows.Add(new GpuSpec(idx++, parts[0], "NVIDIA", vramBytes, parts[2]));
             }
             return rows.ToArray();
         }

@@ -366,9 +366,9 @@ public sealed class HeartbeatCollector
             var statePath = Environment.GetEnvironmentVariable("GCC_PIPELINE_STATE_PATH") ?? "/var/lib/gcc/pipeline-state.json";
             // State older than 2 h is treated as stale: a live pipeline
             // rewrites the file far more often than that.
-            var _fi = new FileInfo(statePath);
-            if (!_fi.Exists) return null;
-            if (DateTime.UtcNow - _fi.LastWriteTimeUtc > TimeSpan.FromHours(2)) return null;
+            var stateFile = new FileInfo(statePath);
+            if (!stateFile.Exists) return null;
+            if (DateTime.UtcNow - stateFile.LastWriteTimeUtc > TimeSpan.FromHours(2)) return null;
             var json = File.ReadAllText(statePath);
             var st = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(json);
             if (st is null) return null;
@@ -407,7 +407,7 @@ public sealed class HeartbeatCollector
             }
             var snap = new Dictionary<string, object?>
             {
-                ["stateAt"]      = _fi.LastWriteTimeUtc,
+                ["stateAt"]      = stateFile.LastWriteTimeUtc,
                 ["jobId"]        = st.TryGetValue("jobId",  out var jb) ? jb.ToString() : null,
                 ["method"]       = st.TryGetValue("method", out var mt) ? mt.ToString() : null,
                 ["phase"]        = st.TryGetValue("phase",  out var ph) ? ph.ToString() : null,
@@ -455,7 +455,7 @@ public sealed class HeartbeatCollector
     /// silently disappear. Returns null when no fragments are present
     /// (clean heartbeat for non-role devices).
     /// </summary>
-    public static BelriNo.Models.RoleHealth[]? CollectRoles()
+    public static RoleHealth[]? CollectRoles()
     {
         // Roles are a Windows concept, so this stays Windows-scoped.
         if (!OperatingSystem.IsWindows()) return null;
@@ -475,7 +475,7 @@ public sealed class HeartbeatCollector
         catch { return null; }
         if (fragments.Length == 0) return null;
 
-        var list = new List<BelriNo.Models.RoleHealth>(fragments.Length);
+        var list = new List<RoleHealth>(fragments.Length);
         foreach (var path in fragments)
         {
             var fileName = Path.GetFileName(path);
@@ -491,7 +491,7 @@ public sealed class HeartbeatCollector
         return list.Count == 0 ? null : list.ToArray();
     }
 
-    private static BelriNo.Models.RoleHealth? RunFragment(string role, string path)
+    private static RoleHealth? RunFragment(string role, string path)
     {
         try
         {
@@ -530,7 +530,7 @@ public sealed class HeartbeatCollector
     /// reads as unhealthy. Returns null when the payload isn't valid
     /// envelope JSON.
     /// </summary>
-    internal static BelriNo.Models.RoleHealth? ParseFragment(string role, string stdout)
+    internal static RoleHealth? ParseFragment(string role, string stdout)
     {
         if (string.IsNullOrWhiteSpace(stdout)) return null;
         try
@@ -557,12 +557,12 @@ public sealed class HeartbeatCollector
                         : kv.Value.ToString();
             }
 
-            return new BelriNo.Models.RoleHealth(role, healthy, detail, metrics, DateTimeOffset.UtcNow);
+            return new RoleHealth(role, healthy, detail, metrics, DateTimeOffset.UtcNow);
         }
         catch (System.Text.Json.JsonException) { return null; }
     }
 
-    private static BelriNo.Models.RoleHealth Unhealthy(string role, string detail) =>
+    private static RoleHealth Unhealthy(string role, string detail) =>
         new(role, false, detail, null, DateTimeOffset.UtcNow);
 
     public HeartbeatCollector()
@@ -577,7 +577,7 @@ public sealed class HeartbeatCollector
         catch { }
     }
 
-    private BelriNo.Models.Heartbeat CollectWindows(string deviceId)
+    private Heartbeat CollectWindows(string deviceId)
     {
         var volumes = CollectVolumes();
         var criticalSvcs = CollectCriticalServices();

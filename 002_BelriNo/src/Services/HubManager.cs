@@ -26,7 +26,7 @@ public sealed class HubManager : IAsyncDisposable
     /// </summary>
     public static readonly TimeSpan RebuildWhenDownFor = TimeSpan.FromMinutes(5);
 
-    private BelriNo.Models.Identity? _lastIdentity;
+    private Models.Identity? _lastIdentity;
     private Task? _supervisorTask;
     private readonly CancellationTokenSource _lifetimeCts = new();
     private readonly SemaphoreSlim _wakeSupervisor = new(0, int.MaxValue);
@@ -118,7 +118,7 @@ public sealed class HubManager : IAsyncDisposable
         }
 
         var url = id.ServerUrl.TrimEnd('/') + "/agent-hub";
-        var brief = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0.0.0";
+        var agentVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0.0.0";
         var retry = new InfiniteRetryPolicy();
         var conn = new HubConnectionBuilder()
             .WithUrl(url, opt =>
@@ -127,7 +127,7 @@ public sealed class HubManager : IAsyncDisposable
                 opt.Headers["X-Hostname"] = Environment.MachineName;
                 opt.Headers["X-Os"] = Environment.OSVersion.VersionString;
                 opt.Headers["X-Os-Friendly"] = OsInfo.GetFriendlyOs();
-                opt.Headers["X-Agent-Version"] = brief;
+                opt.Headers["X-Agent-Version"] = agentVersion;
                 opt.AccessTokenProvider = () => Task.FromResult(id.BearerToken)!;
 
                 // Every connection takes its HttpMessageHandler from the resolver.

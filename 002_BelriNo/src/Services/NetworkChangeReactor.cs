@@ -328,7 +328,7 @@ public sealed class NetworkChangeReactor : BackgroundService
                 cts.CancelAfter(WanLookupTimeout);
                 var raw = (await _wanHttp.GetStringAsync(url, cts.Token)).Trim();
 
-                if (IPAddress.TryParse(raw, out var parsed))
+                if (IPAddress.TryParse(raw, out _))
                 {
                     return raw;
                 }

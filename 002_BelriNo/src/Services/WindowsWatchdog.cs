@@ -22,7 +22,7 @@ public static class WindowsWatchdog
         .Replace("__FILE_STALE_MINUTES__", ((int)WatchdogDecision.FileStaleAfter.TotalMinutes).ToString())
         .Replace("__HUB_DOWN_SECONDS__", ((int)WatchdogDecision.HubDownAfter.TotalSeconds).ToString())
         .Replace("__COOLDOWN_MINUTES__", ((int)WatchdogDecision.RestartCooldown.TotalMinutes).ToString())
-        .Replace("__HEALTH_FILE__", "agent-health.json");
+        .Replace("__HEALTH_FILE__", AgentHealthFile.FileName);
 
     /// <summary>Task names from earlier watchdog versions, deleted before the current tasks are created.</summary>
     public static readonly string[] LegacyTaskNames = { "BelriNo-Watchdog" };
